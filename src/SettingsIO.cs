@@ -31,7 +31,7 @@ namespace SettingsInterface
             settings = (RemoteClientSettings)serializer.Deserialize(stream);
           }
         }
-        catch { }
+        catch (Exception e) { throw new FileLoadException("Could not load legacy settings.", filename, e); }
       }
 
       return settings;
@@ -56,7 +56,7 @@ namespace SettingsInterface
             settings = (SdkSettings)serializer.Deserialize(stream);
           }
         }
-        catch { }
+        catch (Exception e) { throw new FileLoadException("Could not load settings.", filename, e); }
       }
       else
       {
@@ -80,6 +80,7 @@ namespace SettingsInterface
       {
         //Old settings exist. Make new one, move old one to backup.
         Writer.WriteSettings(ReadLegacySettings());
+        File.Delete(backupFile);
         File.Move(legacyFile, backupFile);
         return;
       }
@@ -190,7 +191,7 @@ namespace SettingsInterface
       }
       catch(Exception)
       {
-
+        throw;
       }
 
     }

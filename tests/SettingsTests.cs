@@ -25,6 +25,7 @@ namespace SettingsInterface.Tests
 
     public void Dispose()
     {
+      if (Directory.Exists(SettingsFile)) { Directory.Delete(SettingsFile); }
       File.Delete(SettingsFile);
       File.Delete(LegacyFile);
       File.Delete(BackupFile);
@@ -85,11 +86,12 @@ namespace SettingsInterface.Tests
       {
         new XmlSerializer(typeof(RemoteClientSettings)).Serialize(stream, legacy);
       }
+      File.WriteAllText(BackupFile, "older backup");
 
       SdkSettings settings = Reader.ReadSettings();
 
       Assert.False(File.Exists(LegacyFile));
-      Assert.True(File.Exists(BackupFile));
+      Assert.Contains("LEGACYPC", File.ReadAllText(BackupFile));
       Assert.Equal(30, settings.SecureSettings.TimeoutInMinutes);
       Assert.Equal(2.5, settings.SecureSettings.Sharp2Gain);
       Assert.Equal(3, settings.SecureSettings.Sharp2Radius);
@@ -100,22 +102,31 @@ namespace SettingsInterface.Tests
     }
 
     [Fact]
-    public void ReadSettingsReturnsDefaultsForUnreadableFile()
+    public void ReadSettingsThrowsForUnreadableFiles()
     {
       File.WriteAllText(SettingsFile, "not xml");
+      Assert.Throws<FileLoadException>(() => Reader.ReadSettings());
 
-      SdkSettings settings = Reader.ReadSettings();
+      File.WriteAllText(SettingsFile, "<?xml version=\"1.0\"?><SdkSettings xsi:nil=\"true\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />");
+      Assert.Throws<FileLoadException>(() => Reader.ReadSettings());
 
-      Assert.Equal(new SdkSecureSettings().ToString(), settings.SecureSettings.ToString());
-      Assert.Null(settings.SecureHash);
+      File.WriteAllText(LegacyFile, "not xml");
+      Assert.Throws<FileLoadException>(() => Reader.ReadSettings());
+      Assert.True(File.Exists(LegacyFile));
     }
 
     [Fact]
-    public void ReadSettingsThrowsForNilRoot()
+    public void WriteFailureThrowsAndKeepsLegacyFile()
     {
-      File.WriteAllText(SettingsFile, "<?xml version=\"1.0\"?><SdkSettings xsi:nil=\"true\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" />");
+      Directory.CreateDirectory(SettingsFile);
+      Assert.Throws<UnauthorizedAccessException>(() => Writer.WriteSettings(new SdkSettings()));
 
-      Assert.Throws<FileLoadException>(() => Reader.ReadSettings());
+      using (Stream stream = File.Create(LegacyFile))
+      {
+        new XmlSerializer(typeof(RemoteClientSettings)).Serialize(stream, new RemoteClientSettings());
+      }
+      Assert.Throws<UnauthorizedAccessException>(() => Reader.ReadSettings());
+      Assert.True(File.Exists(LegacyFile));
     }
   }
 }
