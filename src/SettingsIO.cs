@@ -182,16 +182,9 @@ namespace SettingsInterface
 
       XmlSerializer serializer = XmlSerializer.FromTypes(new[] { typeof(SdkSettings) })[0];
 
-      try
+      using (Stream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
       {
-        using (Stream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None))
-        {
-          serializer.Serialize(stream, settings);
-        }
-      }
-      catch(Exception)
-      {
-        throw;
+        serializer.Serialize(stream, settings);
       }
 
     }
