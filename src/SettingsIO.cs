@@ -177,8 +177,7 @@ namespace SettingsInterface
       Directory.CreateDirectory(folder);
 
       string filename = Path.Combine(folder, "sdksettings.xml");
-      string hash = Crypto.GetSHA1Hash(settings.SecureSettings.ToString());
-      settings.SecureHash = hash;
+      settings.SecureHash = Crypto.GetSHA1Hash(settings.SecureSettings.ToString());
 
       XmlSerializer serializer = XmlSerializer.FromTypes(new[] { typeof(SdkSettings) })[0];
 
@@ -269,8 +268,7 @@ namespace SettingsInterface
 
     public override string ToString()
     {
-      string s;
-      s = "DisplayContrast:" + DisplayContrast.ToString() +
+      return "DisplayContrast:" + DisplayContrast.ToString() +
       "|DisplayGoalBrightness:" + DisplayGoalBrightness.ToString() +
       "|DisplayBrightness:" + DisplayBrightness.ToString() +
       "|DisplayUpperCutoff:" + DisplayUpperCutoff.ToString() +
@@ -314,9 +312,6 @@ namespace SettingsInterface
             "|UseRowAmplifierCompensator:" + UseRowAmplifierCompensator.ToString() +
             "|UsePixelDotCompensator:" + UsePixelDotCompensator.ToString() +
             "|LSNCycles:" + LSNCycles.ToString();
-
-
-            return s;
     }
   
   
